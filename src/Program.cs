@@ -23,9 +23,10 @@ namespace LordeVio.Mac
     public static class Program
     {
         public const string CurrentVersion = "5.9.9";
-        public const string VersionJsonUrl = "https://www.studio-site.example/rejiprogrami/indir/version.json";
-        public const string MacUpdateDefaultUrl = "https://www.studio-site.example/rejiprogrami/indir/mac_update.zip";
-        public const string MacFullDownloadUrl = "https://www.studio-site.example/rejiprogrami/indir/Studio_MacOS.zip";
+        public static readonly string SiteBaseUrl = Environment.GetEnvironmentVariable("STUDIO_SITE_URL") ?? "https://www.studio-site.example/rejiprogrami/";
+        public static readonly string VersionJsonUrl = SiteBaseUrl + "indir/version.json";
+        public static readonly string MacUpdateDefaultUrl = SiteBaseUrl + "indir/mac_update.zip";
+        public static readonly string MacFullDownloadUrl = SiteBaseUrl + "indir/Studio_MacOS.zip";
 
         private static Process? _caffeinateProcess;
         private static double _updateProgress = 0;
@@ -817,7 +818,7 @@ namespace LordeVio.Mac
                 string baseUrl = (serverUrl ?? "").Trim();
                 if (string.IsNullOrEmpty(baseUrl))
                 {
-                    baseUrl = "https://www.studio-site.example/rejiprogrami/oyunlar/";
+                    baseUrl = SiteBaseUrl + "oyunlar/";
                 }
                 if (!baseUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                     !baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
@@ -1143,8 +1144,8 @@ namespace LordeVio.Mac
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             string[] urls = new[]
             {
-                $"https://www.studio-site.example/rejiprogrami/reklam/index.php?api=1&t={now}",
-                $"https://www.studio-site.example/rejiprogrami/reklam/reklam.json?t={now}"
+                $"{SiteBaseUrl}reklam/index.php?api=1&t={now}",
+                $"{SiteBaseUrl}reklam/reklam.json?t={now}"
             };
 
             foreach (string u in urls)
@@ -1222,8 +1223,8 @@ namespace LordeVio.Mac
                 string json = JsonSerializer.Serialize(payload, JsonOpts);
                 string[] signalUrls = new[]
                 {
-                    "https://www.studio-site.example/rejiprogrami/indir/telemetry.php",
-                    "https://www.studio-site.example/rejiprogrami/reklam/index.php?telemetry=1"
+                    SiteBaseUrl + "indir/telemetry.php",
+                    SiteBaseUrl + "reklam/index.php?telemetry=1"
                 };
 
                 foreach (string u in signalUrls)
@@ -1430,7 +1431,7 @@ namespace LordeVio.Mac
                 else if (path == "/api/games/server-list" && req.HttpMethod == "GET")
                 {
                     string? urlQuery = req.QueryString["url"];
-                    string serverUrl = urlQuery ?? "https://www.studio-site.example/rejiprogrami/oyunlar/";
+                    string serverUrl = urlQuery ?? SiteBaseUrl + "oyunlar/";
                     string password = req.QueryString["pass"] ?? req.QueryString["sifre"] ?? "YOUR_SERVER_PASSWORD";
 
                     var result = await FetchRemoteServerGamesAsync(serverUrl, password);
@@ -1588,7 +1589,7 @@ namespace LordeVio.Mac
                     using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
                     string body = await reader.ReadToEndAsync();
                     JsonNode? n = string.IsNullOrWhiteSpace(body) ? null : JsonNode.Parse(body);
-                    string embedUrl = n?["embedUrl"]?.GetValue<string>() ?? "https://www.studio-site.example/rejiprogrami/reklam/embed.php";
+                    string embedUrl = n?["embedUrl"]?.GetValue<string>() ?? SiteBaseUrl + "reklam/embed.php";
                     _ = Task.Run(async () =>
                     {
                         try

@@ -61,7 +61,7 @@ namespace StudioTests
         public async Task StartPrintsTheReadyUrlAndServes()
         {
             using var studio = RunningProgram.StartStudio();
-            Assert.Matches(@"^http://127\.0\.0\.1:\d+/$", studio.Client.BaseAddress!.ToString());
+            Assert.Matches(@"^http://127\.0\.0\.1:\d+/$", studio.Url);
 
             using var response = await studio.Client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "api/status"));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);

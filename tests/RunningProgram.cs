@@ -21,6 +21,7 @@ namespace StudioTests
         private readonly List<string> _lines = new List<string>();
 
         public string Home { get; }
+        public string Url { get; } = "";
         public HttpClient Client { get; }
 
         private RunningProgram(string dll, string home, IEnumerable<string> args, string readyPrefix, IDictionary<string, string> env)
@@ -38,8 +39,8 @@ namespace StudioTests
             _process.BeginOutputReadLine();
             try
             {
-                string url = WaitForOutput(line => line.StartsWith(readyPrefix))[readyPrefix.Length..];
-                Client = new HttpClient { BaseAddress = new Uri(url) };
+                Url = WaitForOutput(line => line.StartsWith(readyPrefix))[readyPrefix.Length..];
+                Client = new HttpClient { BaseAddress = new Uri(Url) };
             }
             catch
             {

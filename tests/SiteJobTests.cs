@@ -13,69 +13,51 @@ namespace StudioTests
     {
         private const string Password = "perde-2026";
 
-        private static (RunningProgram site, RunningProgram studio) StartBoth(string? studioDll = null)
-        {
-            RunningProgram site = RunningProgram.StartSite(Password);
-            return (site, RunningProgram.StartStudio(site.Client.BaseAddress!.ToString(), studioDll));
-        }
-
         [Fact]
         public async Task ServerListAnswersTheGamesOfTheServer()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                JsonNode list = await studio.GetJsonAsync("api/games/server-list?pass=" + Password);
-                Assert.True(list["connected"]!.GetValue<bool>());
-                JsonNode game = list["items"]!.AsArray().Single()!;
-                Assert.Equal("Ornek Oyun.plato.json", game["fileName"]!.GetValue<string>());
-                Assert.False(game["isDownloaded"]!.GetValue<bool>());
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            JsonNode list = await studio.GetJsonAsync("api/games/server-list?pass=" + Password);
+            Assert.True(list["connected"]!.GetValue<bool>());
+            JsonNode game = list["items"]!.AsArray().Single()!;
+            Assert.Equal("Ornek Oyun.plato.json", game["fileName"]!.GetValue<string>());
+            Assert.False(game["isDownloaded"]!.GetValue<bool>());
         }
 
         [Fact]
         public async Task AWrongServerPasswordAnswersAuthErrorAndNoList()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                string server = Uri.EscapeDataString(site.Client.BaseAddress + "oyunlar/");
-                JsonNode list = await studio.GetJsonAsync($"api/games/server-list?url={server}&pass=yanlis");
-                Assert.True(list["authError"]!.GetValue<bool>());
-                Assert.Null(list["items"]);
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            string server = Uri.EscapeDataString(site.Url + "oyunlar/");
+            JsonNode list = await studio.GetJsonAsync($"api/games/server-list?url={server}&pass=yanlis");
+            Assert.True(list["authError"]!.GetValue<bool>());
+            Assert.Null(list["items"]);
         }
 
         [Fact]
         public async Task ServerDownloadPutsTheGameIntoTheFolder()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                JsonNode game = (await studio.GetJsonAsync("api/games/server-list?pass=" + Password))["items"]![0]!;
-                string url = game["downloadUrl"]!.GetValue<string>();
-                JsonNode result = await studio.PostJsonAsync("api/games/server-download", new JsonObject { ["url"] = url, ["fileName"] = game["fileName"]!.GetValue<string>() }.ToJsonString());
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            JsonNode game = (await studio.GetJsonAsync("api/games/server-list?pass=" + Password))["items"]![0]!;
+            string url = game["downloadUrl"]!.GetValue<string>();
+            JsonNode result = await studio.PostJsonAsync("api/games/server-download", new JsonObject { ["url"] = url, ["fileName"] = game["fileName"]!.GetValue<string>() }.ToJsonString());
 
-                string games = (await studio.GetJsonAsync("api/status"))["gamesFolder"]!.GetValue<string>();
-                Assert.Equal(Path.Combine(games, "Ornek Oyun.plato.json"), result["filePath"]!.GetValue<string>());
-                Assert.Equal(await site.Client.GetByteArrayAsync(url), File.ReadAllBytes(result["filePath"]!.GetValue<string>()));
-                Assert.True((await studio.GetJsonAsync("api/games/server-list?pass=" + Password))["items"]![0]!["isDownloaded"]!.GetValue<bool>());
-            }
+            string games = (await studio.GetJsonAsync("api/status"))["gamesFolder"]!.GetValue<string>();
+            Assert.Equal(Path.Combine(games, "Ornek Oyun.plato.json"), result["filePath"]!.GetValue<string>());
+            Assert.Equal(await site.Client.GetByteArrayAsync(url), File.ReadAllBytes(result["filePath"]!.GetValue<string>()));
+            Assert.True((await studio.GetJsonAsync("api/games/server-list?pass=" + Password))["items"]![0]!["isDownloaded"]!.GetValue<bool>());
         }
 
         [Fact]
         public async Task UpdateCheckAnswersTheSitesVersion()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                JsonNode version = await studio.GetJsonAsync("api/update/check");
-                Assert.True(Version.Parse(version["version"]!.GetValue<string>()) > Version.Parse("5.9.9"));
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            JsonNode version = await studio.GetJsonAsync("api/update/check");
+            Assert.True(Version.Parse(version["version"]!.GetValue<string>()) > Version.Parse("5.9.9"));
         }
 
         [Fact]
@@ -100,66 +82,54 @@ namespace StudioTests
                 File.Copy(file, dest);
             }
 
-            var (site, studio) = StartBoth(Path.Combine(programDir, "Studio.dll"));
-            using (site)
-            using (studio)
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url, Path.Combine(programDir, "Studio.dll"));
+            Assert.True((await studio.PostJsonAsync("api/update/start", "{}"))["started"]!.GetValue<bool>());
+            JsonNode status = await studio.GetJsonAsync("api/update/status");
+            for (int i = 0; i < 100 && status["progress"]!.GetValue<double>() < 100; i++)
             {
-                Assert.True((await studio.PostJsonAsync("api/update/start", "{}"))["started"]!.GetValue<bool>());
-                JsonNode status = await studio.GetJsonAsync("api/update/status");
-                for (int i = 0; i < 100 && status["progress"]!.GetValue<double>() < 100; i++)
-                {
-                    Thread.Sleep(100);
-                    status = await studio.GetJsonAsync("api/update/status");
-                }
-                Assert.Equal(100, status["progress"]!.GetValue<double>());
-                Assert.True(File.Exists(Path.Combine(programDir, "guncelleme_notlari.txt")));
-                Assert.Equal("6.0.0\n", File.ReadAllText(Path.Combine(programDir, "StudioUI", "surum.txt")));
+                Thread.Sleep(100);
+                status = await studio.GetJsonAsync("api/update/status");
             }
+            Assert.Equal(100, status["progress"]!.GetValue<double>());
+            Assert.True(File.Exists(Path.Combine(programDir, "guncelleme_notlari.txt")));
+            Assert.Equal("6.0.0\n", File.ReadAllText(Path.Combine(programDir, "StudioUI", "surum.txt")));
             Directory.Delete(programDir, true);
         }
 
         [Fact]
         public async Task AdsConfigIsTheSitesConfig()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                JsonNode config = await studio.GetJsonAsync("api/ads/config");
-                Assert.True(config["enabled"]!.GetValue<bool>());
-                Assert.Equal("Yeni sezon oyunları", config["title"]!.GetValue<string>());
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            JsonNode config = await studio.GetJsonAsync("api/ads/config");
+            Assert.True(config["enabled"]!.GetValue<bool>());
+            Assert.Equal("Yeni sezon oyunları", config["title"]!.GetValue<string>());
         }
 
         [Fact]
         public async Task AdViewRequestsTheEmbedUrl()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                Assert.True((await studio.PostJsonAsync("api/ads/view", "{}"))["ok"]!.GetValue<bool>());
-                site.WaitForOutput(line => line == "GET /reklam/embed.php");
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            Assert.True((await studio.PostJsonAsync("api/ads/view", "{}"))["ok"]!.GetValue<bool>());
+            site.WaitForOutput(line => line == "GET /reklam/embed.php");
         }
 
         [Fact]
         public async Task TelemetryPostsTheSignalToTheSite()
         {
-            var (site, studio) = StartBoth();
-            using (site)
-            using (studio)
-            {
-                await studio.PostJsonAsync("api/telemetry", "{\"event\":\"gosteri_basladi\",\"projectName\":\"Bahar Gala\",\"trackCount\":2}");
-                site.WaitForOutput(line => line == "}");
-                string output = site.Output();
-                string marker = "POST /indir/telemetry.php";
-                JsonNode signal = JsonNode.Parse(output[(output.IndexOf(marker, StringComparison.Ordinal) + marker.Length)..])!;
-                Assert.Equal("gosteri_basladi", signal["event"]!.GetValue<string>());
-                Assert.Equal("Bahar Gala", signal["projectName"]!.GetValue<string>());
-                Assert.Equal(2, signal["trackCount"]!.GetValue<int>());
-                Assert.Equal(16, signal["deviceId"]!.GetValue<string>().Length);
-            }
+            using RunningProgram site = RunningProgram.StartSite(Password);
+            using RunningProgram studio = RunningProgram.StartStudio(site.Url);
+            await studio.PostJsonAsync("api/telemetry", "{\"event\":\"gosteri_basladi\",\"projectName\":\"Bahar Gala\",\"trackCount\":2}");
+            site.WaitForOutput(line => line == "}");
+            string output = site.Output();
+            string marker = "POST /indir/telemetry.php";
+            JsonNode signal = JsonNode.Parse(output[(output.IndexOf(marker, StringComparison.Ordinal) + marker.Length)..])!;
+            Assert.Equal("gosteri_basladi", signal["event"]!.GetValue<string>());
+            Assert.Equal("Bahar Gala", signal["projectName"]!.GetValue<string>());
+            Assert.Equal(2, signal["trackCount"]!.GetValue<int>());
+            Assert.Equal(16, signal["deviceId"]!.GetValue<string>().Length);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace StudioTests
         private readonly List<string> _lines = new List<string>();
 
         public string Home { get; }
-        public string Url { get; } = "";
+        public string Url { get; }
         public HttpClient Client { get; }
 
         private RunningProgram(string dll, string home, IEnumerable<string> args, string readyPrefix, IDictionary<string, string> env)

@@ -87,7 +87,7 @@ namespace StudioTests
                 }
                 Thread.Sleep(50);
             }
-            throw new TimeoutException("The expected output did not come: " + string.Join("\n", _lines));
+            throw new TimeoutException("The expected output did not come: " + Output());
         }
 
         public string Output()
@@ -100,15 +100,19 @@ namespace StudioTests
             return JsonNode.Parse(await Client.GetStringAsync(path))!;
         }
 
-        public async Task<JsonNode> PostJsonAsync(string path, string body)
+        public Task<JsonNode> PostJsonAsync(string path, string body)
         {
-            using var response = await Client.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+            return PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
         }
 
-        public async Task<JsonNode> PostBytesAsync(string path, byte[] body)
+        public Task<JsonNode> PostBytesAsync(string path, byte[] body)
         {
-            using var response = await Client.PostAsync(path, new ByteArrayContent(body));
+            return PostAsync(path, new ByteArrayContent(body));
+        }
+
+        private async Task<JsonNode> PostAsync(string path, HttpContent content)
+        {
+            using var response = await Client.PostAsync(path, content);
             return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
         }
 

@@ -99,12 +99,7 @@ namespace StudioSite
         {
             string fullPath = Path.Combine(SiteFolder, path);
             string contentType = Path.GetExtension(fullPath) == ".json" ? "application/json" : "application/octet-stream";
-            if (Path.GetFileName(fullPath) == "sifre.txt")
-            {
-                res.StatusCode = 404;
-                res.Close();
-            }
-            else if (File.Exists(fullPath))
+            if (File.Exists(fullPath) && Path.GetFileName(fullPath) != "sifre.txt")
             {
                 await WriteAsync(res, contentType, await File.ReadAllBytesAsync(fullPath));
             }

@@ -32,6 +32,7 @@ namespace LordeVio.Mac
         private static double _updateProgress = 0;
         private static string _updateStatus = "Hazır";
         private static bool _isDownloadingUpdate = false;
+        private static readonly object UpdateLock = new object();
 
         private static bool _preventSleepActive = true;
 
@@ -359,7 +360,7 @@ namespace LordeVio.Mac
 
         private static string? ResolveAudioPath(string? filePath, string? fileName = null, string? title = null)
         {
-            if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath)) return filePath;
+            if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath) && Path.GetExtension(filePath).ToLowerInvariant() is ".mp3" or ".wav" or ".flac" or ".ogg" or ".m4a" or ".aac") return filePath;
 
             string appData = GetAppDataFolder();
             string gamesFolder = GetGamesFolder();
@@ -404,6 +405,11 @@ namespace LordeVio.Mac
             }
 
             return null;
+        }
+
+        private static bool IsInsideFolder(string path, string folder)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string SanitizeFileName(string name)
@@ -511,6 +517,11 @@ namespace LordeVio.Mac
                     fullPath = Path.Combine(GetGamesFolder(), fullPath);
                 }
 
+                if (!IsInsideFolder(fullPath, GetGamesFolder()))
+                {
+                    return new { ok = false, error = "Yetkisiz dosya konumu." };
+                }
+
                 if (!File.Exists(fullPath))
                 {
                     return new { ok = false, error = "Dosya bulunamadı: " + Path.GetFileName(fullPath) };
@@ -601,8 +612,8 @@ namespace LordeVio.Mac
                     target = Path.Combine(GetGamesFolder(), target);
                 }
 
-                string gamesFolder = Path.GetFullPath(GetGamesFolder());
-                string vaultFolder = Path.GetFullPath(Path.Combine(GetAppDataFolder(), "Vault"));
+                string gamesFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(GetGamesFolder())) + Path.DirectorySeparatorChar;
+                string vaultFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(GetAppDataFolder(), "Vault"))) + Path.DirectorySeparatorChar;
                 string full = Path.GetFullPath(target);
 
                 if (!File.Exists(full) && !Directory.Exists(full))
@@ -723,7 +734,7 @@ namespace LordeVio.Mac
 
                     HashSet<string> addedEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                    JsonArray? playlist = projectData["playlist"] as JsonArray ?? projectData["stageCues"] as JsonArray ?? projectData["cues"] as JsonArray;
+                    IEnumerable<JsonNode?> playlist = new[] { "playlist", "stageCues", "cues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
                     if (playlist != null)
                     {
                         foreach (JsonNode? node in playlist)
@@ -743,7 +754,7 @@ namespace LordeVio.Mac
                         }
                     }
 
-                    JsonArray? fuaye = projectData["fuayePlaylist"] as JsonArray ?? projectData["fuayeCues"] as JsonArray;
+                    IEnumerable<JsonNode?> fuaye = new[] { "fuayePlaylist", "fuayeCues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
                     if (fuaye != null)
                     {
                         foreach (JsonNode? node in fuaye)
@@ -1002,8 +1013,11 @@ namespace LordeVio.Mac
 
         private static async Task RunMacAutoUpdateAsync(string downloadUrl)
         {
-            if (_isDownloadingUpdate) return;
-            _isDownloadingUpdate = true;
+            lock (UpdateLock)
+            {
+                if (_isDownloadingUpdate) return;
+                _isDownloadingUpdate = true;
+            }
             _updateProgress = 2;
             _updateStatus = "Güncelleme paketi indiriliyor...";
 
@@ -1098,7 +1112,7 @@ namespace LordeVio.Mac
             foreach (string file in Directory.GetFiles(sourceDir))
             {
                 string dest = Path.Combine(targetDir, Path.GetFileName(file));
-                try { File.Copy(file, dest, true); } catch { }
+                File.Copy(file, dest, true);
             }
             foreach (string sub in Directory.GetDirectories(sourceDir))
             {
@@ -1249,7 +1263,16 @@ namespace LordeVio.Mac
                 HttpListenerRequest req = ctx.Request;
                 HttpListenerResponse res = ctx.Response;
 
-                res.Headers.Add("Access-Control-Allow-Origin", "*");
+                string ownOrigin = "http://127.0.0.1:" + req.LocalEndPoint.Port;
+                string? origin = req.Headers["Origin"];
+                if (!string.IsNullOrEmpty(origin) && origin != ownOrigin)
+                {
+                    res.StatusCode = 403;
+                    res.Close();
+                    return;
+                }
+
+                res.Headers.Add("Access-Control-Allow-Origin", ownOrigin);
                 res.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                 res.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
@@ -1531,7 +1554,7 @@ namespace LordeVio.Mac
                         else if (File.Exists(fullPath + ".zip")) fullPath += ".zip";
                     }
 
-                    if (File.Exists(fullPath))
+                    if (File.Exists(fullPath) && IsInsideFolder(fullPath, gamesFolder))
                     {
                         string downloadFileName = Path.GetFileName(fullPath);
                         res.ContentType = "application/zip";
@@ -1575,6 +1598,11 @@ namespace LordeVio.Mac
                     string reqBody = await reader.ReadToEndAsync();
                     JsonNode? reqNode = string.IsNullOrWhiteSpace(reqBody) ? null : JsonNode.Parse(reqBody);
                     string downloadUrl = reqNode?["url"]?.GetValue<string>() ?? MacUpdateDefaultUrl;
+                    if (!downloadUrl.StartsWith(SiteBaseUrl, StringComparison.OrdinalIgnoreCase))
+                    {
+                        await WriteJsonAsync(res, new { ok = false, started = false, error = "Güncelleme adresi geçersiz." });
+                        return;
+                    }
 
                     _ = Task.Run(() => RunMacAutoUpdateAsync(downloadUrl));
                     await WriteJsonAsync(res, new { ok = true, started = true });
@@ -1736,6 +1764,11 @@ namespace LordeVio.Mac
                 string[] parts = range.Substring("bytes=".Length).Split('-');
                 long start = long.TryParse(parts[0], out long startV) ? startV : 0;
                 long end = parts.Length > 1 && long.TryParse(parts[1], out long endV) ? endV : totalSize - 1;
+                if (parts[0].Length == 0 && parts.Length > 1 && long.TryParse(parts[1], out long suffixV))
+                {
+                    start = totalSize - suffixV;
+                    end = totalSize - 1;
+                }
 
                 start = Math.Clamp(start, 0, Math.Max(0, totalSize - 1));
                 end = Math.Clamp(end, start, totalSize - 1);
@@ -1777,7 +1810,7 @@ namespace LordeVio.Mac
             string baseUiFolder = Path.Combine(AppContext.BaseDirectory, "StudioUI");
             string fullPath = Path.Combine(baseUiFolder, relativePath.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
 
-            if (!File.Exists(fullPath))
+            if (!IsInsideFolder(fullPath, baseUiFolder) || !File.Exists(fullPath))
             {
                 res.StatusCode = 404;
                 res.Close();

@@ -44,7 +44,8 @@ namespace StudioTests
                 {
                     ["name"] = name,
                     ["playlist"] = new JsonArray(
-                        new JsonObject { ["title"] = "Açılış", ["fileName"] = Path.GetFileName(first), ["filePath"] = first },
+                        new JsonObject { ["title"] = "Açılış", ["fileName"] = Path.GetFileName(first), ["filePath"] = first }),
+                    ["cues"] = new JsonArray(
                         new JsonObject { ["title"] = "Final", ["fileName"] = Path.GetFileName(second), ["filePath"] = second }),
                     ["fuayePlaylist"] = new JsonArray(
                         new JsonObject { ["title"] = "Karşılama", ["fileName"] = Path.GetFileName(fuaye), ["filePath"] = fuaye })
@@ -65,7 +66,13 @@ namespace StudioTests
 
             using var response = await studio.Client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "api/status"));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(studio.Url.TrimEnd('/'), response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+            var fromAnotherSite = new HttpRequestMessage(HttpMethod.Post, "api/games/save") { Content = new StringContent("{\"name\":\"Gala\"}") };
+            fromAnotherSite.Headers.Add("Origin", "http://example.org");
+            using var refused = await studio.Client.SendAsync(fromAnotherSite);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.Empty(Directory.GetFiles(await FolderAsync(studio, "gamesFolder")));
         }
 
         [Fact]
@@ -213,7 +220,8 @@ namespace StudioTests
             JsonNode load = await studio.GetJsonAsync("api/games/load?path=Gala.plato.json");
             Assert.True(load["ok"]!.GetValue<bool>());
             Assert.False(load["isZip"]!.GetValue<bool>());
-            Assert.Equal(new[] { first, second }, PlaylistPaths(load, "playlist"));
+            Assert.Equal(new[] { first }, PlaylistPaths(load, "playlist"));
+            Assert.Equal(new[] { second }, PlaylistPaths(load, "cues"));
             Assert.Equal(new[] { fuaye }, PlaylistPaths(load, "fuayePlaylist"));
         }
 
@@ -228,6 +236,10 @@ namespace StudioTests
             JsonNode empty = await studio.GetJsonAsync("api/games/load?path=");
             Assert.False(empty["ok"]!.GetValue<bool>());
             Assert.Equal("Dosya yolu belirtilmedi.", empty["error"]!.GetValue<string>());
+
+            string outside = Path.Combine(studio.Home, "notlar.json");
+            File.WriteAllText(outside, "{}");
+            Assert.Equal("Yetkisiz dosya konumu.", (await studio.GetJsonAsync("api/games/load?path=" + Uri.EscapeDataString(outside)))["error"]!.GetValue<string>());
         }
 
         [Fact]
@@ -247,8 +259,9 @@ namespace StudioTests
             string games = await FolderAsync(studio, "gamesFolder");
             string outside = Path.Combine(studio.Home, "kisisel.txt");
             File.WriteAllText(outside, "silinmemeli");
+            Directory.CreateDirectory(games + " Yedek");
 
-            foreach (string target in new[] { outside, "../../kisisel.txt", games })
+            foreach (string target in new[] { outside, "../../kisisel.txt", games, games + " Yedek" })
             {
                 JsonNode result = await studio.PostJsonAsync("api/games/delete", new JsonObject { ["path"] = target }.ToJsonString());
                 Assert.False(result["ok"]!.GetValue<bool>());
@@ -256,6 +269,7 @@ namespace StudioTests
             }
             Assert.True(File.Exists(outside));
             Assert.True(Directory.Exists(games));
+            Assert.True(Directory.Exists(games + " Yedek"));
         }
 
         [Fact]
@@ -287,7 +301,8 @@ namespace StudioTests
             Assert.True(load["isZip"]!.GetValue<bool>());
             string extracted = Path.Combine(await FolderAsync(studio, "gamesFolder"), "Extracted", "Gala");
             Assert.Equal(extracted, load["extractedDir"]!.GetValue<string>());
-            Assert.Equal(new[] { Path.Combine(extracted, "sesler", "acilis.mp3"), Path.Combine(extracted, "sesler", "final.mp3") }, PlaylistPaths(load, "playlist"));
+            Assert.Equal(new[] { Path.Combine(extracted, "sesler", "acilis.mp3") }, PlaylistPaths(load, "playlist"));
+            Assert.Equal(new[] { Path.Combine(extracted, "sesler", "final.mp3") }, PlaylistPaths(load, "cues"));
             Assert.Equal(new[] { Path.Combine(extracted, "fuaye", "karsilama.mp3") }, PlaylistPaths(load, "fuayePlaylist"));
             Assert.Equal(Track(3000, 3), File.ReadAllBytes(Path.Combine(extracted, "sesler", "acilis.mp3")));
         }
@@ -303,6 +318,10 @@ namespace StudioTests
             Assert.Equal("application/zip", response.Content.Headers.ContentType!.ToString());
             Assert.Equal(File.ReadAllBytes(zipPath), await response.Content.ReadAsByteArrayAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await studio.Client.GetAsync("api/games/download-zip?name=Yok")).StatusCode);
+
+            string outside = Path.Combine(studio.Home, "Gala.plato.zip");
+            File.Copy(zipPath, outside);
+            Assert.Equal(HttpStatusCode.NotFound, (await studio.Client.GetAsync("api/games/download-zip?path=" + Uri.EscapeDataString(outside))).StatusCode);
         }
 
         [Fact]
@@ -361,6 +380,10 @@ namespace StudioTests
             Assert.Equal(Track(1000, 7)[100..200], await slice.Content.ReadAsByteArrayAsync());
 
             Assert.Equal(HttpStatusCode.NotFound, (await studio.Client.GetAsync("api/audio?title=Bilinmeyen")).StatusCode);
+
+            string notAudio = Path.Combine(studio.Home, "notlar.txt");
+            File.WriteAllText(notAudio, "ses değil");
+            Assert.Equal(HttpStatusCode.NotFound, (await studio.Client.GetAsync("api/audio?path=" + Uri.EscapeDataString(notAudio))).StatusCode);
         }
 
         [Fact]

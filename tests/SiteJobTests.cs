@@ -84,14 +84,29 @@ namespace StudioTests
 
             using RunningProgram site = RunningProgram.StartSite(Password);
             using RunningProgram studio = RunningProgram.StartStudio(site.Url, Path.Combine(programDir, "Studio.dll"));
-            Assert.True((await studio.PostJsonAsync("api/update/start", "{}"))["started"]!.GetValue<bool>());
-            JsonNode status = await studio.GetJsonAsync("api/update/status");
-            for (int i = 0; i < 100 && status["progress"]!.GetValue<double>() < 100; i++)
+            async Task<JsonNode> UpdateAsync()
             {
-                Thread.Sleep(100);
-                status = await studio.GetJsonAsync("api/update/status");
+                string before = (await studio.GetJsonAsync("api/update/status"))["status"]!.GetValue<string>();
+                Assert.True((await studio.PostJsonAsync("api/update/start", "{}"))["started"]!.GetValue<bool>());
+                JsonNode status = await studio.GetJsonAsync("api/update/status");
+                for (int i = 0; i < 100 && (status["isDownloading"]!.GetValue<bool>() || status["status"]!.GetValue<string>() == before); i++)
+                {
+                    Thread.Sleep(100);
+                    status = await studio.GetJsonAsync("api/update/status");
+                }
+                return status;
             }
-            Assert.Equal(100, status["progress"]!.GetValue<double>());
+
+            Assert.False((await studio.PostJsonAsync("api/update/start", "{\"url\":\"http://127.0.0.1:9/mac_update.zip\"}"))["started"]!.GetValue<bool>());
+
+            string notes = Path.Combine(programDir, "guncelleme_notlari.txt");
+            Directory.CreateDirectory(notes);
+            JsonNode failed = await UpdateAsync();
+            Assert.StartsWith("Güncelleme hatası", failed["status"]!.GetValue<string>());
+            Assert.True(failed["progress"]!.GetValue<double>() < 100);
+
+            Directory.Delete(notes);
+            Assert.Equal(100, (await UpdateAsync())["progress"]!.GetValue<double>());
             Assert.True(File.Exists(Path.Combine(programDir, "guncelleme_notlari.txt")));
             Assert.Equal("6.0.0\n", File.ReadAllText(Path.Combine(programDir, "StudioUI", "surum.txt")));
             Directory.Delete(programDir, true);

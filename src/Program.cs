@@ -612,8 +612,8 @@ namespace LordeVio.Mac
                     target = Path.Combine(GetGamesFolder(), target);
                 }
 
-                string gamesFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(GetGamesFolder())) + Path.DirectorySeparatorChar;
-                string vaultFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(GetAppDataFolder(), "Vault"))) + Path.DirectorySeparatorChar;
+                string gamesFolder = Path.GetFullPath(GetGamesFolder());
+                string vaultFolder = Path.GetFullPath(Path.Combine(GetAppDataFolder(), "Vault"));
                 string full = Path.GetFullPath(target);
 
                 if (!File.Exists(full) && !Directory.Exists(full))
@@ -638,8 +638,8 @@ namespace LordeVio.Mac
                 string normGames = gamesFolder.Normalize(NormalizationForm.FormC);
                 string normVault = vaultFolder.Normalize(NormalizationForm.FormC);
 
-                bool inGames = normFull.StartsWith(normGames, StringComparison.OrdinalIgnoreCase) || full.StartsWith(gamesFolder, StringComparison.OrdinalIgnoreCase);
-                bool inVault = normFull.StartsWith(normVault, StringComparison.OrdinalIgnoreCase) || full.StartsWith(vaultFolder, StringComparison.OrdinalIgnoreCase);
+                bool inGames = IsInsideFolder(normFull, normGames) || IsInsideFolder(full, gamesFolder);
+                bool inVault = IsInsideFolder(normFull, normVault) || IsInsideFolder(full, vaultFolder);
 
                 string trimmedFull = normFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 bool isRootFolder = string.Equals(trimmedFull, normGames.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)

@@ -888,7 +888,7 @@ namespace LordeVio.Mac
                 {
                     try
                     {
-                        using var ctsPass = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+                        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                         string requestUrl = endpoint.EndsWith(".php", StringComparison.OrdinalIgnoreCase)
                             ? $"{endpoint}{(endpoint.Contains('?') ? '&' : '?')}sifre={encodedPass}&auth=1&t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"
                             : endpoint;
@@ -896,12 +896,12 @@ namespace LordeVio.Mac
                         using var reqMsg = new HttpRequestMessage(HttpMethod.Get, requestUrl);
                         reqMsg.Headers.TryAddWithoutValidation("X-Plato-Pass", cleanPass);
 
-                        using var respPass = await Http.SendAsync(reqMsg, ctsPass.Token);
+                        using var resp = await Http.SendAsync(reqMsg, cts.Token);
                         
-                        if (!respPass.IsSuccessStatusCode) continue;
+                        if (!resp.IsSuccessStatusCode) continue;
 
                         // Check for X-Plato-Auth: verified header from the server
-                        if (respPass.Headers.TryGetValues("X-Plato-Auth", out var authHeaders))
+                        if (resp.Headers.TryGetValues("X-Plato-Auth", out var authHeaders))
                         {
                             if (authHeaders.Any(h => string.Equals(h, "verified", StringComparison.OrdinalIgnoreCase)))
                             {
@@ -909,7 +909,7 @@ namespace LordeVio.Mac
                             }
                         }
 
-                        string body = await respPass.Content.ReadAsStringAsync(ctsPass.Token);
+                        string body = await resp.Content.ReadAsStringAsync(cts.Token);
                         if (string.IsNullOrWhiteSpace(body)) continue;
 
                         if (body.TrimStart().StartsWith('{'))
@@ -1781,13 +1781,13 @@ namespace LordeVio.Mac
                 fs.Seek(start, SeekOrigin.Begin);
 
                 byte[] buff = new byte[65536];
-                long read = length;
-                while (read > 0)
+                long remaining = length;
+                while (remaining > 0)
                 {
-                    int chunk = await fs.ReadAsync(buff.AsMemory(0, (int)Math.Min(buff.Length, read)));
+                    int chunk = await fs.ReadAsync(buff.AsMemory(0, (int)Math.Min(buff.Length, remaining)));
                     if (chunk <= 0) break;
                     await res.OutputStream.WriteAsync(buff.AsMemory(0, chunk));
-                    read -= chunk;
+                    remaining -= chunk;
                 }
             }
             else

@@ -272,8 +272,7 @@ namespace LordeVio.Mac
             {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
-                    string baseAppDir = AppContext.BaseDirectory;
-                    string winBin = Path.Combine(baseAppDir, "PlatoNativeWindowBin");
+                    string winBin = Path.Combine(AppContext.BaseDirectory, "PlatoNativeWindowBin");
                     if (File.Exists(winBin))
                     {
                         Process.Start(new ProcessStartInfo { FileName = winBin, Arguments = url, UseShellExecute = false });
@@ -590,9 +589,8 @@ namespace LordeVio.Mac
                 string safeName = SanitizeFileName(projectName);
                 string targetFile = Path.Combine(GetGamesFolder(), safeName + ".plato.json");
 
-                JsonNode? projectData = root["projectData"] ?? (JsonNode)root;
-                string saveJson = projectData.ToJsonString(JsonOpts);
-                await File.WriteAllTextAsync(targetFile, saveJson, Encoding.UTF8);
+                JsonNode projectData = root["projectData"] ?? root;
+                await File.WriteAllTextAsync(targetFile, projectData.ToJsonString(JsonOpts), Encoding.UTF8);
 
                 return new { ok = true, fileName = safeName + ".plato.json", filePath = targetFile };
             }
@@ -687,7 +685,7 @@ namespace LordeVio.Mac
 
                 if (File.Exists(zipPath)) File.Delete(zipPath);
 
-                JsonNode projectData = root["projectData"] ?? (JsonNode)root;
+                JsonNode projectData = root["projectData"] ?? root;
 
                 JsonArray? pl = projectData["playlist"] as JsonArray;
                 if (pl != null)
@@ -790,8 +788,7 @@ namespace LordeVio.Mac
             string gamesFolder = GetGamesFolder();
             if (!Directory.Exists(gamesFolder)) return gamesList;
 
-            string[] files = Directory.GetFiles(gamesFolder);
-            foreach (string filePath in files)
+            foreach (string filePath in Directory.GetFiles(gamesFolder))
             {
                 string extLower = Path.GetExtension(filePath).ToLowerInvariant();
                 if (extLower == ".plato" || extLower == ".json" || extLower == ".zip" || extLower == ".pkproj" || extLower == ".pkpack")
@@ -1219,10 +1216,9 @@ namespace LordeVio.Mac
                 string osVer = RuntimeInformation.IsOSPlatform(OSPlatform.OSX) 
                     ? $"macOS {Environment.OSVersion.Version} ({RuntimeInformation.OSArchitecture})"
                     : $"Windows {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Minor} (Mac Studio Host)";
-                string devId = GetOrCreateMacDeviceId();
                 var payload = new
                 {
-                    deviceId = devId,
+                    deviceId = GetOrCreateMacDeviceId(),
                     @event = data?["event"]?.GetValue<string>() ?? "heartbeat",
                     machineName = Environment.MachineName,
                     userName = Environment.UserName,
@@ -1328,8 +1324,7 @@ namespace LordeVio.Mac
                 }
                 else if (path == "/api/open-folder" && req.HttpMethod == "POST")
                 {
-                    string? targetQuery = req.QueryString["target"];
-                    string target = targetQuery ?? "";
+                    string target = req.QueryString["target"] ?? "";
                     if (string.IsNullOrEmpty(target))
                     {
                         using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
@@ -1429,8 +1424,7 @@ namespace LordeVio.Mac
                     using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
                     string body = await reader.ReadToEndAsync();
                     JsonNode? bodyNode = string.IsNullOrWhiteSpace(body) ? null : JsonNode.Parse(body);
-                    string? folderFromBody = bodyNode?["folder"]?.GetValue<string>() ?? bodyNode?["path"]?.GetValue<string>() ?? "";
-                    string desiredPath = (folderFromBody ?? "").Trim();
+                    string desiredPath = (bodyNode?["folder"]?.GetValue<string>() ?? bodyNode?["path"]?.GetValue<string>() ?? "").Trim();
                     if (string.IsNullOrWhiteSpace(desiredPath))
                     {
                         string configPath = Path.Combine(GetAppDataFolder(), "games_folder.txt");
@@ -1453,8 +1447,7 @@ namespace LordeVio.Mac
                 }
                 else if (path == "/api/games/server-list" && req.HttpMethod == "GET")
                 {
-                    string? urlQuery = req.QueryString["url"];
-                    string serverUrl = urlQuery ?? SiteBaseUrl + "oyunlar/";
+                    string serverUrl = req.QueryString["url"] ?? SiteBaseUrl + "oyunlar/";
                     string password = req.QueryString["pass"] ?? req.QueryString["sifre"] ?? "YOUR_SERVER_PASSWORD";
 
                     var result = await FetchRemoteServerGamesAsync(serverUrl, password);
@@ -1507,8 +1500,7 @@ namespace LordeVio.Mac
                 }
                 else if (path == "/api/games/delete" && req.HttpMethod == "POST")
                 {
-                    string? targetQuery = req.QueryString["path"];
-                    string target = targetQuery ?? "";
+                    string target = req.QueryString["path"] ?? "";
                     if (string.IsNullOrEmpty(target))
                     {
                         using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
@@ -1540,9 +1532,8 @@ namespace LordeVio.Mac
                         return;
                     }
 
-                    string name = nameQuery;
                     string gamesFolder = GetGamesFolder();
-                    string fullPath = name;
+                    string fullPath = nameQuery;
                     if (!Path.IsPathRooted(fullPath))
                     {
                         fullPath = Path.Combine(gamesFolder, fullPath);
@@ -1688,8 +1679,7 @@ namespace LordeVio.Mac
                 }
                 else if (path == "/api/vault/store" && req.HttpMethod == "POST")
                 {
-                    string? nameQuery = req.QueryString["name"];
-                    string name = nameQuery ?? $"track_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.mp3";
+                    string name = req.QueryString["name"] ?? $"track_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.mp3";
                     string safeName = Path.GetFileName(Uri.UnescapeDataString(name));
                     if (string.IsNullOrWhiteSpace(safeName)) safeName = "track.mp3";
 

@@ -61,12 +61,12 @@ namespace LordeVio.Mac
             if (args.Contains("--server-only", StringComparer.OrdinalIgnoreCase))
             {
                 Console.WriteLine("PLATO_STUDIO_READY:" + serverUrl);
-                await Task.Delay(-1);
+                await Task.Delay(Timeout.Infinite);
             }
             else
             {
                 LaunchNativeStudioWindow(serverUrl);
-                await Task.Delay(-1);
+                await Task.Delay(Timeout.Infinite);
             }
         }
 
@@ -1223,7 +1223,7 @@ namespace LordeVio.Mac
                     machineName = Environment.MachineName,
                     userName = Environment.UserName,
                     osVersion = osVer,
-                    appVersion = "5.9.9 (macOS)",
+                    appVersion = $"{CurrentVersion} (macOS)",
                     projectName = data?["projectName"]?.GetValue<string>() ?? "Yeni Oyun",
                     trackCount = data?["trackCount"]?.GetValue<int>() ?? 0,
                     stageState = data?["stageState"]?.GetValue<string>() ?? "Hazır",

@@ -451,7 +451,7 @@ namespace LordeVio.Mac
 
                     string? resolved = null;
 
-                    // 1. Try relative relative to base dir
+                    // 1. Try the relative path under base dir
                     if (!string.IsNullOrEmpty(rel))
                     {
                         string cand = Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar));

@@ -732,10 +732,10 @@ namespace LordeVio.Mac
 
                     HashSet<string> addedEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                    IEnumerable<JsonNode?> playlist = new[] { "playlist", "stageCues", "cues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
-                    if (playlist != null)
+                    IEnumerable<JsonNode?> stageItems = new[] { "playlist", "stageCues", "cues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
+                    if (stageItems != null)
                     {
-                        foreach (JsonNode? node in playlist)
+                        foreach (JsonNode? node in stageItems)
                         {
                             if (node is JsonObject item)
                             {
@@ -752,10 +752,10 @@ namespace LordeVio.Mac
                         }
                     }
 
-                    IEnumerable<JsonNode?> fuaye = new[] { "fuayePlaylist", "fuayeCues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
-                    if (fuaye != null)
+                    IEnumerable<JsonNode?> fuayeItems = new[] { "fuayePlaylist", "fuayeCues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
+                    if (fuayeItems != null)
                     {
-                        foreach (JsonNode? node in fuaye)
+                        foreach (JsonNode? node in fuayeItems)
                         {
                             if (node is JsonObject item)
                             {

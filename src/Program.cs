@@ -733,40 +733,34 @@ namespace LordeVio.Mac
                     HashSet<string> addedEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                     IEnumerable<JsonNode?> stageItems = new[] { "playlist", "stageCues", "cues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
-                    if (stageItems != null)
+                    foreach (JsonNode? node in stageItems)
                     {
-                        foreach (JsonNode? node in stageItems)
+                        if (node is JsonObject item)
                         {
-                            if (node is JsonObject item)
+                            string? full = item["filePath"]?.GetValue<string>();
+                            if (!string.IsNullOrEmpty(full) && File.Exists(full))
                             {
-                                string? full = item["filePath"]?.GetValue<string>();
-                                if (!string.IsNullOrEmpty(full) && File.Exists(full))
+                                string fName = Path.GetFileName(full);
+                                if (addedEntries.Add("sesler/" + fName))
                                 {
-                                    string fName = Path.GetFileName(full);
-                                    if (addedEntries.Add("sesler/" + fName))
-                                    {
-                                        archive.CreateEntryFromFile(full, "sesler/" + fName, CompressionLevel.NoCompression);
-                                    }
+                                    archive.CreateEntryFromFile(full, "sesler/" + fName, CompressionLevel.NoCompression);
                                 }
                             }
                         }
                     }
 
                     IEnumerable<JsonNode?> fuayeItems = new[] { "fuayePlaylist", "fuayeCues" }.SelectMany(key => projectData[key] as JsonArray ?? new JsonArray());
-                    if (fuayeItems != null)
+                    foreach (JsonNode? node in fuayeItems)
                     {
-                        foreach (JsonNode? node in fuayeItems)
+                        if (node is JsonObject item)
                         {
-                            if (node is JsonObject item)
+                            string? full = item["filePath"]?.GetValue<string>();
+                            if (!string.IsNullOrEmpty(full) && File.Exists(full))
                             {
-                                string? full = item["filePath"]?.GetValue<string>();
-                                if (!string.IsNullOrEmpty(full) && File.Exists(full))
+                                string fName = Path.GetFileName(full);
+                                if (addedEntries.Add("fuaye/" + fName))
                                 {
-                                    string fName = Path.GetFileName(full);
-                                    if (addedEntries.Add("fuaye/" + fName))
-                                    {
-                                        archive.CreateEntryFromFile(full, "fuaye/" + fName, CompressionLevel.NoCompression);
-                                    }
+                                    archive.CreateEntryFromFile(full, "fuaye/" + fName, CompressionLevel.NoCompression);
                                 }
                             }
                         }

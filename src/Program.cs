@@ -359,7 +359,7 @@ namespace LordeVio.Mac
 
         private static string? ResolveAudioPath(string? filePath, string? fileName = null, string? title = null)
         {
-            if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath) && Path.GetExtension(filePath).ToLowerInvariant() is ".mp3" or ".wav" or ".flac" or ".ogg" or ".m4a" or ".aac") return filePath;
+            if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath) && IsAudioFile(filePath)) return filePath;
 
             string appData = GetAppDataFolder();
             string gamesFolder = GetGamesFolder();
@@ -387,8 +387,7 @@ namespace LordeVio.Mac
                 {
                     foreach (string f in Directory.EnumerateFiles(dir, "*.*", SearchOption.AllDirectories))
                     {
-                        string ext = Path.GetExtension(f).ToLowerInvariant();
-                        if (ext is ".mp3" or ".wav" or ".flac" or ".ogg" or ".m4a" or ".aac")
+                        if (IsAudioFile(f))
                         {
                             string fNameOnly = Path.GetFileName(f);
                             string fBaseOnly = Path.GetFileNameWithoutExtension(f);
@@ -404,6 +403,11 @@ namespace LordeVio.Mac
             }
 
             return null;
+        }
+
+        private static bool IsAudioFile(string path)
+        {
+            return Path.GetExtension(path).ToLowerInvariant() is ".mp3" or ".wav" or ".flac" or ".ogg" or ".m4a" or ".aac";
         }
 
         private static bool IsInsideFolder(string path, string folder)
@@ -1802,7 +1806,7 @@ namespace LordeVio.Mac
             }
 
             string ext = Path.GetExtension(fullPath).ToLowerInvariant();
-            if (ext is ".mp3" or ".wav" or ".ogg" or ".flac" or ".m4a" or ".aac")
+            if (IsAudioFile(fullPath))
             {
                 await ServeAudioFileAsync(req, res, fullPath);
                 return;
